@@ -517,53 +517,13 @@ namespace RenroTra {
                                     return FailAndVoid(existingHandle, 0, "Kullanici iptal (pay-cancel)");
                                 }
 
-                                System.Collections.Generic.Dictionary<string, object> li0 = lineItems[li];
-                                int kOr = JsonUtil.GetInt(li0, "kdv_oran", -1);
-                                if (_allowedKdvOranlar != null && _allowedKdvOranlar.Count > 0 && kOr >= 0 &&
-                                    !_allowedKdvOranlar.Contains(kOr)) {
-                                    return FailAndVoid(existingHandle, 0,
-                                        "KDV %" + kOr + " cihaz AllowedKDV listesinde yok (izinli: " +
-                                        string.Join(",", _allowedKdvOranlar) +
-                                        "). Bu KDV orani NACE / cihaz izinli KDV listesinde yok. AllowedKDV + mali musavir / vergi dairesi NACE guncellemesi gerekir.");
+                                GmpSampleSim.ST_ITEM lineItem;
+                                string itemErr;
+                                if (!KalemDictStItemYap(lineItems[li], kdvToDept, li + 1, out lineItem, out itemErr)) {
+                                    return FailAndVoid(existingHandle, 0, itemErr);
                                 }
 
-                                byte dept;
-                                if (kOr < 0 || kdvToDept == null || !kdvToDept.TryGetValue(kOr, out dept)) {
-                                    return FailAndVoid(existingHandle, 0,
-                                        "KDV %" + kOr +
-                                        " icin departman yok (Departman senkron / Dinamik KDV tablosu).");
-                                }
-
-                                long lt = JsonUtil.GetInt(li0, "line_total_kurus", 0);
-                                long up = JsonUtil.GetInt(li0, "unit_price_kurus", 0);
-                                double dCount = JsonUtil.GetDouble(li0, "count", 0);
-                                uint lineAmount;
-                                uint cntInt;
-                                byte cntPrec;
-                                if (!ItemAdetBirimCoz(up, lt, dCount, out lineAmount, out cntInt, out cntPrec,
-                                        out string itemMathErr)) {
-                                    return FailAndVoid(existingHandle, 0,
-                                        "Kalem #" + (li + 1) + ": " + itemMathErr);
-                                }
-
-                                string itemLabel = FisAdiTemizle(JsonUtil.GetString(li0, "name", "URUN"), 20);
-                                if (itemLabel.Length == 0) {
-                                    itemLabel = "URUN";
-                                }
-
-                                items.Add(new GmpSampleSim.ST_ITEM {
-                                    type = 1,
-                                    subType = 0,
-                                    deptIndex = dept,
-                                    amount = lineAmount,
-                                    currency = 949,
-                                    count = cntInt,
-                                    unitType = 1,
-                                    pluPriceIndex = 0,
-                                    countPrecition = cntPrec,
-                                    name = itemLabel,
-                                    barcode = ""
-                                });
+                                items.Add(lineItem);
                             }
                         } else if (!hasOpenTicket && !paymentsOnly) {
                             items = new System.Collections.Generic.List<GmpSampleSim.ST_ITEM> {
@@ -1019,6 +979,63 @@ namespace RenroTra {
                     _payBodySnapshot = null;
                 }
             }
+        }
+
+        /// <summary>Kalem sozlugunden ST_ITEM: izinli KDV, oranin departmani, adet/birim fiyat, fis adi ("URUN").</summary>
+        private bool KalemDictStItemYap(System.Collections.Generic.Dictionary<string, object> li0,
+            System.Collections.Generic.Dictionary<int, byte> kdvToDept, int siraNo,
+            out GmpSampleSim.ST_ITEM st, out string error) {
+            st = null;
+            error = "";
+            int kOr = JsonUtil.GetInt(li0, "kdv_oran", -1);
+            if (_allowedKdvOranlar != null && _allowedKdvOranlar.Count > 0 && kOr >= 0 &&
+                !_allowedKdvOranlar.Contains(kOr)) {
+                error =
+                    "KDV %" + kOr + " cihaz AllowedKDV listesinde yok (izinli: " +
+                    string.Join(",", _allowedKdvOranlar) +
+                    "). Bu KDV orani NACE / cihaz izinli KDV listesinde yok. AllowedKDV + mali musavir / vergi dairesi NACE guncellemesi gerekir.";
+                return false;
+            }
+
+            byte dept;
+            if (kOr < 0 || kdvToDept == null || !kdvToDept.TryGetValue(kOr, out dept)) {
+                error =
+                    "KDV %" + kOr +
+                    " icin departman yok (Departman senkron / Dinamik KDV tablosu).";
+                return false;
+            }
+
+            long lt = JsonUtil.GetInt(li0, "line_total_kurus", 0);
+            long up = JsonUtil.GetInt(li0, "unit_price_kurus", 0);
+            double dCount = JsonUtil.GetDouble(li0, "count", 0);
+            uint lineAmount;
+            uint cntInt;
+            byte cntPrec;
+            if (!ItemAdetBirimCoz(up, lt, dCount, out lineAmount, out cntInt, out cntPrec,
+                    out string itemMathErr)) {
+                error = "Kalem #" + siraNo + ": " + itemMathErr;
+                return false;
+            }
+
+            string itemLabel = FisAdiTemizle(JsonUtil.GetString(li0, "name", "URUN"), 20);
+            if (itemLabel.Length == 0) {
+                itemLabel = "URUN";
+            }
+
+            st = new GmpSampleSim.ST_ITEM {
+                type = 1,
+                subType = 0,
+                deptIndex = dept,
+                amount = lineAmount,
+                currency = 949,
+                count = cntInt,
+                unitType = 1,
+                pluPriceIndex = 0,
+                countPrecition = cntPrec,
+                name = itemLabel,
+                barcode = ""
+            };
+            return true;
         }
     }
 }

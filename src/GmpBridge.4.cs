@@ -628,6 +628,8 @@ namespace RenroTra
                 }
 
                 TicketYenile(hTrx, ref st);
+                _payCancelRequested = false;
+                _payClosedOk = false;
                 _activeTrxSet(hTrx);
 
                 return Ok(0, "fis oturumu baslatildi", new Dictionary<string, object>

@@ -24,6 +24,8 @@ namespace RenroTra
 
             AgentConfig cfg = AgentConfig.Load(Path.Combine(baseDir, "config.json"));
             GmpBridge bridge = new GmpBridge(cfg);
+            string initError;
+            bridge.TryInit(out initError);
             HttpServer server = new HttpServer(cfg, bridge);
 
             try
