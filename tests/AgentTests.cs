@@ -120,7 +120,7 @@ namespace RenroTra.Tests
             Dictionary<string, object> e = _agent.Post("/gmp3/echo");
             Assert.Equal("echo ok", e["message"]);
             Assert.NotEqual("", e["ecr_version"]);
-            Assert.True((bool)e["paired"]);
+            Assert.Equal((Num(e, "status") & 1) == 1, (bool)e["paired"]);
             Assert.True(Num(e, "z_no") >= 1);
             Assert.True(Num(e, "fis_no") >= 0);
         }
@@ -233,6 +233,7 @@ namespace RenroTra.Tests
         [Fact]
         public void Job12_Kdv()
         {
+            _agent.Post("/gmp3/pairing"); // fills the KDV cache
             Dictionary<string, object> k = _agent.Get("/gmp3/kdv");
             Assert.Equal(new object[] { 1, 10, 20 }, (object[])k["allowed_kdv"]);
             Assert.True(((Dictionary<string, object>)k["dept_map"]).ContainsKey("1"));

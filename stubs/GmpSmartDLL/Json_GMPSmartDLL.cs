@@ -336,22 +336,21 @@ namespace GmpSampleSim
 
         public static uint FP3_SetTaxFreeInfo(uint hInt, ulong hTrx, ref ST_TAXFREE_INFO info, ref ST_TICKET ticket, int timeoutMs)
         {
-            object data = info;
-            return OnTicket(hTrx, ref ticket, r => CustomerInfo(r, TTicketType.TTaxFree, data));
+            bool given = info != null;
+            return OnTicket(hTrx, ref ticket, r => CustomerInfo(r, TTicketType.TTaxFree, given));
         }
 
         public static uint FP3_SetOnlineInvoice(uint hInt, ulong hTrx, ref ST_ONLINE_INVOICE_INFO info, ref ST_TICKET ticket, int timeoutMs)
         {
-            object data = info;
-            return OnTicket(hTrx, ref ticket, r => CustomerInfo(r, TTicketType.TInfo, data));
+            bool given = info != null;
+            return OnTicket(hTrx, ref ticket, r => CustomerInfo(r, TTicketType.TInfo, given));
         }
 
-        private static uint CustomerInfo(Receipt r, TTicketType type, object data)
+        /// <summary>Buyer (tax-free) or invoice data belong to a ticket of that type, before its MF.</summary>
+        private static uint CustomerInfo(Receipt r, TTicketType type, bool given)
         {
             if (r.Type != (byte)type || r.Voided || r.Has(Okc.MF)) return Okc.ERR_SEQUENCE;
-            if (data == null) return Okc.ERR_PARAM;
-            r.CustomerInfo = data;
-            return Okc.OK;
+            return given ? Okc.OK : Okc.ERR_PARAM;
         }
 
         // ---- batched commands ----
@@ -440,9 +439,8 @@ namespace GmpSampleSim
                     case GMPSmartDLL.CMD_BEFORE_MF:
                         return Okc.Print(r, Okc.BEFORE_MF);
                     case GMPSmartDLL.CMD_USER_MESSAGE:
-                        List<string> messages = new List<string>();
-                        for (int n = rd.ReadUInt16(); n > 0; n--) messages.Add(rd.ReadString());
-                        return Okc.UserMessages(r, messages);
+                        for (int n = rd.ReadUInt16(); n > 0; n--) rd.ReadString();
+                        return Okc.UserMessages(r);
                     case GMPSmartDLL.CMD_MF:
                         return Okc.Print(r, Okc.MF);
                     default:

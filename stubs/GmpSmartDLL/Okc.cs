@@ -44,10 +44,8 @@ namespace GmpSampleSim
         internal uint Discount;
         internal string Date;
         internal string Time;
-        internal object CustomerInfo;
         internal readonly List<ST_SALEINFO> Lines = new List<ST_SALEINFO>();
         internal readonly List<ST_PAYMENT> Payments = new List<ST_PAYMENT>();
-        internal readonly List<string> Messages = new List<string>();
 
         internal bool Has(ETransactionFlags flag)
         {
@@ -324,11 +322,10 @@ namespace GmpSampleSim
             return OK;
         }
 
-        internal static uint UserMessages(Receipt r, IEnumerable<string> messages)
+        /// <summary>User messages print before the MF.</summary>
+        internal static uint UserMessages(Receipt r)
         {
-            if (r.Voided || r.Has(MF)) return ERR_SEQUENCE;
-            r.Messages.AddRange(messages);
-            return OK;
+            return r.Voided || r.Has(MF) ? ERR_SEQUENCE : OK;
         }
 
         /// <summary>The bank's approval of a card transaction, under the next stan.</summary>
