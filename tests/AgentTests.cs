@@ -266,14 +266,15 @@ namespace RenroTra.Tests
             Dictionary<string, object> v = _agent.Post("/gmp3/void-open");
             Assert.Equal("acik fis iptal edildi ve kapatildi", v["message"]);
             Assert.True((bool)v["voided"]);
-            Assert.False((bool)_agent.Get("/health")["has_open"]);
+            Assert.False(_agent.HasOpenTicket());
         }
 
         [Fact]
         public void Job16_VoidSale()
         {
             long fisBefore = Num(_agent.Post("/gmp3/echo"), "fis_no");
-            Dictionary<string, object> v = _agent.Post("/gmp3/void-sale", new { org_z_no = 1, org_fis_no = 1, total = 12.50 });
+            Dictionary<string, object> v = _agent.Post("/gmp3/void-sale",
+                new { org_z_no = 1, org_fis_no = 1, total = 12.50, items = new[] { Item("SU", 1, 500, 2), Item("EKMEK", 1, 250, 1) } });
             Assert.Equal("satis iptali tamamlandi", v["message"]);
             Assert.Equal(fisBefore + 1, Num(v, "fis_no"));
             Assert.Equal(1250L, Num(v, "amount_kurus"));
@@ -420,7 +421,7 @@ namespace RenroTra.Tests
             };
             Dictionary<string, object> r = _agent.Post("/gmp3/pay", body);
             Assert.Contains("iskonto sonrasi fis toplami (1600 kurus) istenen total (1500 kurus) ile uyusmuyor", (string)r["message"]);
-            Assert.False((bool)_agent.Get("/health")["has_open"]);
+            Assert.False(_agent.HasOpenTicket());
         }
 
         [Fact]
@@ -433,7 +434,7 @@ namespace RenroTra.Tests
                 payments = new[] { Payment(1000, 1) }
             });
             Assert.Contains("Kalem #1: birim fiyat x adet (900 kurus) satir toplami (1000 kurus) ile uyusmuyor", (string)r["message"]);
-            Assert.False((bool)_agent.Get("/health")["has_open"]);
+            Assert.False(_agent.HasOpenTicket());
         }
 
         [Fact]
@@ -455,7 +456,7 @@ namespace RenroTra.Tests
                 new { total_kurus = 3000, payments_only = 1, resume_open_ticket = 1, payments = new[] { Payment(3000, 4) } });
             Assert.Equal("odeme basarili", rest["message"]);
             Assert.Equal(5000L, Num(rest, "total_payment"));
-            Assert.False((bool)_agent.Get("/health")["has_open"]);
+            Assert.False(_agent.HasOpenTicket());
         }
 
         [Fact]
@@ -477,6 +478,21 @@ namespace RenroTra.Tests
         }
 
         [Fact]
+        public void Rule_Pay_PaymentRefusedAfterPartIsTaken_KeepsTicketForResume()
+        {
+            Dictionary<string, object> r = _agent.Post("/gmp3/pay", new
+            {
+                total_kurus = 2000,
+                items = new[] { Item("SU", 1, 2000, 1) },
+                payments = new object[] { Payment(1000, 1), new { amount_kurus = 1000, payment_type = 8, vas_app_id = 999 } }
+            });
+            Assert.False((bool)r["ok"]);
+            Assert.True((bool)r["resume_open_ticket"]);
+            Assert.Equal(1000L, Num(r, "remaining_kurus"));
+            Assert.True(_agent.HasOpenTicket());
+        }
+
+        [Fact]
         public void Rule_Pay_PaymentsMustAddUpToTotal()
         {
             Dictionary<string, object> r = _agent.Post("/gmp3/pay", new
@@ -489,7 +505,7 @@ namespace RenroTra.Tests
             Dictionary<string, object> over = _agent.Post("/gmp3/pay",
                 new { total_kurus = 3000, keep_open_ticket = 1, payments = new[] { Payment(3500, 1) } });
             Assert.Equal("payments toplami (3500 kurus) total (3000 kurus) ustunde.", over["message"]);
-            Assert.False((bool)_agent.Get("/health")["has_open"]);
+            Assert.False(_agent.HasOpenTicket());
         }
 
         [Fact]
@@ -507,7 +523,7 @@ namespace RenroTra.Tests
             PartialPay(4000, 1500);
             Dictionary<string, object> v = _agent.Post("/gmp3/void-open");
             Assert.Equal("acik fis iptal edildi ve kapatildi", v["message"]);
-            Assert.False((bool)_agent.Get("/health")["has_open"]);
+            Assert.False(_agent.HasOpenTicket());
         }
     }
 }

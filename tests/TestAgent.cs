@@ -77,12 +77,17 @@ namespace RenroTra.Tests
             return Call("POST", path, body ?? new { });
         }
 
-        /// <summary>Polls handle-durum until the register has no open ticket.</summary>
+        /// <summary>Whether the register holds an open ticket (handle-durum).</summary>
+        internal bool HasOpenTicket()
+        {
+            return (bool)Get("/gmp3/handle-durum")["has_open"];
+        }
+
         internal bool WaitNoOpenTicket()
         {
             for (int i = 0; i < 50; i++)
             {
-                if (!(bool)Get("/gmp3/handle-durum")["has_open"]) return true;
+                if (!HasOpenTicket()) return true;
                 Thread.Sleep(100);
             }
             return false;
