@@ -473,12 +473,12 @@ namespace RenroTra {
                     }
 
                     if (resumeOpenTicket && !hasOpenTicket) {
-                        return Fail(0,
+                        return FailAndVoid(existingHandle, 0,
                             "resume_open_ticket: cihazda acik fis yok; yeni satis baslatin veya onceki fis iptal edin");
                     }
 
                     if (paymentsOnly && !hasOpenTicket) {
-                        return Fail(0,
+                        return FailAndVoid(existingHandle, 0,
                             "payments_only: acik fis oturumu yok; once kalem gonderin veya ticket-start yapin");
                     }
 
@@ -557,7 +557,7 @@ namespace RenroTra {
                                         ref ticket);
                                     if (batchRet != 0) {
                                         bool benignBatch = TicketYenile(existingHandle, ref ticket) &&
-                                                           ticket.totalNumberOfItems > 0 &&
+                                                           ticket.totalNumberOfItems >= items.Count &&
                                                            ticket.TotalReceiptAmount != 0;
                                         if (!benignBatch) {
                                             if (IsPaperOutError(batchRet)) {

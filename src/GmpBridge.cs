@@ -287,11 +287,6 @@ namespace RenroTra
                 port = 0;
             }
 
-            string model = JsonUtil.GetString(body, "model", "");
-            if (!String.IsNullOrWhiteSpace(model)) { SaveUiSetting("model", model.Trim().ToLowerInvariant()); }
-            string term = JsonUtil.GetString(body, "terminal_serial", "");
-            SaveUiSetting("terminal_serial", term.Trim());
-
             string key = isTcp
                 ? "tcp|" + (host ?? "").Trim() + "|" + port.ToString()
                 : "usb|" + (com ?? "").Trim().ToUpperInvariant();
@@ -305,6 +300,11 @@ namespace RenroTra
             {
                 return Fail(0, "acik fis suruyor - baglanti degistirilmedi (has_open)");
             }
+
+            string model = JsonUtil.GetString(body, "model", "");
+            if (!String.IsNullOrWhiteSpace(model)) { SaveUiSetting("model", model.Trim().ToLowerInvariant()); }
+            string term = JsonUtil.GetString(body, "terminal_serial", "");
+            SaveUiSetting("terminal_serial", term.Trim());
 
             if (_ready && _hInt != 0 && key.Length > 0
                 && String.Equals(key, _lastConnKey, StringComparison.OrdinalIgnoreCase))
@@ -436,9 +436,10 @@ namespace RenroTra
             if (c < 0) { return ""; }
             int q1 = t.IndexOf('"', c + 1);
             if (q1 < 0) { return ""; }
-            int q2 = t.IndexOf('"', q1 + 1);
-            if (q2 < 0) { return ""; }
-            return t.Substring(q1 + 1, q2 - q1 - 1);
+            int q2 = q1 + 1;
+            while (q2 < t.Length && t[q2] != '"') { q2 += t[q2] == '\\' ? 2 : 1; }
+            if (q2 >= t.Length) { return ""; }
+            return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<string>(t.Substring(q1, q2 - q1 + 1));
         }
 
         private void SaveUiSetting(string key, string value)

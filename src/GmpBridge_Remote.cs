@@ -183,7 +183,8 @@ namespace RenroTra
                             TicketYenile(trx, ref ticket);
                         }
                     }
-                    if (!TicketMfBasildi(ticket) && !TicketMaliYazildi(ticket) && !malDevam)
+                    rc = rcMf;
+                    if (!TicketMfBasildi(ticket) && (IsPaperOutError(rcMf) || !TicketMaliYazildi(ticket) && !malDevam))
                     {
                         if (IsPaperOutError(rcMf))
                             return FailPaperRecovery(trx, rcMf, step, "mf", ticket);
@@ -272,7 +273,7 @@ namespace RenroTra
             StCloseTickettenDoldur(ref stClose, ticket);
             bool nakitDos2 = rc == 2341u
                 || rc == 2080u;
-            if (nakitDos2 || TicketMfBasildi(ticket) || TicketMaliYazildi(ticket))
+            if (nakitDos2 || TicketMfBasildi(ticket))
             {
                 if (IsBelirsizDllHatasi(rc) && !TicketMfBasildi(ticket))
                 {
@@ -327,7 +328,7 @@ namespace RenroTra
                     StCloseTickettenDoldur(ref stClose, ticket);
                 }
                 TicketYenile(trx, ref ticket);
-                if (TicketMfBasildi(ticket) || TicketMaliYazildi(ticket))
+                if (TicketMfBasildi(ticket))
                 {
                     StCloseTickettenDoldur(ref stClose, ticket);
                     return Ok(0, "print-close ok (odeme/mf bayrak kurtarma)", null);
@@ -356,11 +357,12 @@ namespace RenroTra
             if (ItemSaleBatchUygunMu() && items.Count >= 2)
             {
                 long receiptSnap = (long)ticket.TotalReceiptAmount;
+                int itemSnap = ticket.totalNumberOfItems;
                 uint rcBatch = ItemSaleMultipleBatches(ref trx, items, ref ticket, false, GmpSampleSim.TTicketType.TProcessSale, 0);
                 if (rcBatch == 0)
                     return Ok(0, "item-sale batch ok", null);
                 if (TicketYenile(trx, ref ticket)
-                    && ticket.totalNumberOfItems > 0
+                    && ticket.totalNumberOfItems >= itemSnap + items.Count
                     && ticket.TotalReceiptAmount > 0)
                 {
                     return Ok(0, "item-sale batch timeout ama kalemler cihazda - odeme devam", null);
@@ -614,8 +616,8 @@ namespace RenroTra
             {
                 GmpSampleSim.ST_PAYMENT_REQUEST son = payParts[payParts.Count - 1];
                 long son2 = son.payAmount;
-                if (son2 <= 0 || son2 > cihazKalan + 1)
-                    son.payAmount = (uint)cihazKalan;
+                if (cihazKalan > payPartsToplamKurus - son2)
+                    son.payAmount = (uint)(cihazKalan - (payPartsToplamKurus - son2));
                 payParts[payParts.Count - 1] = son;
                 payPartsToplamKurus = 0;
                 for (int i = 0; i < payParts.Count; i++)

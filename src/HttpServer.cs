@@ -90,16 +90,25 @@ namespace RenroTra
                     string method, path, body;
                     ParseHttp(raw, out method, out path, out body);
 
+                    // Tarayici istegi (Origin basligi) yalniz config.json allowed_origins listesindeki kaynaklardan kabul edilir.
+                    string origin = HeaderValue(raw, "Origin");
+                    if (origin != null && !OriginIzinli(origin))
+                    {
+                        WriteRaw(stream, 403, "application/json; charset=utf-8",
+                            JsonUtil.Serialize(new Dictionary<string, object> { { "ok", false }, { "message", "origin izinli degil: " + origin } }), null);
+                        return;
+                    }
+
                     if (method == "OPTIONS")
                     {
-                        WriteRaw(stream, 204, "text/plain", "");
+                        WriteRaw(stream, 204, "text/plain", "", origin);
                         return;
                     }
 
                     int status = 200;
                     object result = Route(method, path, body, out status);
                     string json = JsonUtil.Serialize(result);
-                    WriteRaw(stream, status, "application/json; charset=utf-8", json);
+                    WriteRaw(stream, status, "application/json; charset=utf-8", json, origin);
                 }
             }
             catch (Exception ex)
@@ -410,6 +419,30 @@ namespace RenroTra
             }
         }
 
+        private bool OriginIzinli(string origin)
+        {
+            foreach (string o in (_cfg.AllowedOrigins ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (string.Equals(o.Trim(), origin, StringComparison.OrdinalIgnoreCase))
+                    return true;
+            }
+            return false;
+        }
+
+        private static string HeaderValue(string raw, string name)
+        {
+            using (StringReader reader = new StringReader(raw))
+            {
+                string line;
+                while (!string.IsNullOrEmpty(line = reader.ReadLine()))
+                {
+                    if (line.StartsWith(name + ":", StringComparison.OrdinalIgnoreCase))
+                        return line.Substring(name.Length + 1).Trim();
+                }
+            }
+            return null;
+        }
+
         private static int ParseContentLength(string headers)
         {
             using (StringReader reader = new StringReader(headers))
@@ -450,7 +483,7 @@ namespace RenroTra
             }
         }
 
-        private static void WriteRaw(NetworkStream stream, int status, string contentType, string body)
+        private static void WriteRaw(NetworkStream stream, int status, string contentType, string body, string allowOrigin)
         {
             byte[] bytes = Encoding.UTF8.GetBytes(body ?? "");
             string phrase = status == 200 ? "OK" : status == 204 ? "No Content" : status == 404 ? "Not Found" : "Error";
@@ -458,9 +491,12 @@ namespace RenroTra
             sb.Append("HTTP/1.1 ").Append(status).Append(' ').Append(phrase).Append("\r\n");
             sb.Append("Content-Type: ").Append(contentType).Append("\r\n");
             sb.Append("Content-Length: ").Append(bytes.Length).Append("\r\n");
-            sb.Append("Access-Control-Allow-Origin: *\r\n");
-            sb.Append("Access-Control-Allow-Methods: GET, POST, OPTIONS\r\n");
-            sb.Append("Access-Control-Allow-Headers: Content-Type, Authorization\r\n");
+            if (allowOrigin != null)
+            {
+                sb.Append("Access-Control-Allow-Origin: ").Append(allowOrigin).Append("\r\n");
+                sb.Append("Access-Control-Allow-Methods: GET, POST, OPTIONS\r\n");
+                sb.Append("Access-Control-Allow-Headers: Content-Type, Authorization\r\n");
+            }
             sb.Append("Connection: close\r\n\r\n");
             byte[] head = Encoding.ASCII.GetBytes(sb.ToString());
             stream.Write(head, 0, head.Length);

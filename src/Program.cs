@@ -36,6 +36,7 @@ namespace RenroTra
             {
                 MessageBox.Show("HTTP dinleyici acilamadi (port " + cfg.ListenPort + "):\n" + ex.Message,
                     "ZalsaTec GMP3 Agent", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                bridge.Dispose();
                 return;
             }
 
@@ -131,6 +132,7 @@ namespace RenroTra
         public int DeptIndex { get; set; }
         public int PaymentTimeoutMs { get; set; }
         public int EchoTimeoutMs { get; set; }
+        public string AllowedOrigins { get; set; }
 
         public static AgentConfig Defaults()
         {
@@ -146,7 +148,8 @@ namespace RenroTra
                 EcrSerial = "",
                 DeptIndex = 1,
                 PaymentTimeoutMs = 180000,
-                EchoTimeoutMs = 10000
+                EchoTimeoutMs = 10000,
+                AllowedOrigins = ""
             };
         }
 
@@ -172,9 +175,14 @@ namespace RenroTra
             AgentConfig cfg = Defaults();
             if (!File.Exists(path)) return cfg;
 
-            string json = File.ReadAllText(path);
-            JavaScriptSerializer ser = new JavaScriptSerializer();
-            var root = ser.DeserializeObject(json) as System.Collections.Generic.Dictionary<string, object>;
+            System.Collections.Generic.Dictionary<string, object> root;
+            try
+            {
+                string json = File.ReadAllText(path);
+                JavaScriptSerializer ser = new JavaScriptSerializer();
+                root = ser.DeserializeObject(json) as System.Collections.Generic.Dictionary<string, object>;
+            }
+            catch { return cfg; }
             if (root == null) return cfg;
 
             cfg.ListenHost = ReadStr(root, "listen_host", cfg.ListenHost);
@@ -191,6 +199,7 @@ namespace RenroTra
             cfg.DeptIndex = ReadInt(root, "dept_index", cfg.DeptIndex);
             cfg.PaymentTimeoutMs = ReadInt(root, "payment_timeout_ms", cfg.PaymentTimeoutMs);
             cfg.EchoTimeoutMs = ReadInt(root, "echo_timeout_ms", cfg.EchoTimeoutMs);
+            cfg.AllowedOrigins = ReadStr(root, "allowed_origins", cfg.AllowedOrigins);
 
             if (cfg.ListenPort <= 0 || cfg.ListenPort > 65535) cfg.ListenPort = 17999;
             if (cfg.DeptIndex < 1) cfg.DeptIndex = 1;

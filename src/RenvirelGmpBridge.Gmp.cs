@@ -56,13 +56,16 @@ namespace RenroTra
             var p = hIntSnap != 0 ? hIntSnap : _hInt;
             if (e != 0 && p != 0)
             {
-                var tkt = new ST_TICKET();
-                if (Json_GMPSmartDLL.FP3_GetTicket(p, e, ref tkt, 10000) == 0 && TicketMaliYazildi(tkt))
+                lock (_lock)
                 {
-                    return;
-                }
+                    var tkt = new ST_TICKET();
+                    if (Json_GMPSmartDLL.FP3_GetTicket(p, e, ref tkt, 10000) == 0 && TicketMaliYazildi(tkt))
+                    {
+                        return;
+                    }
 
-                TryVoid(e);
+                    TryVoid(e);
+                }
                 return;
             }
 
@@ -447,7 +450,13 @@ namespace RenroTra
 
                     trx = 0;
                     System.Array.Clear(token, 0, token.Length);
-                    GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref trx, token, token.Length, 10000);
+                    var rcHandle = GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref trx, token, token.Length, 10000);
+                    if (rcHandle != 0)
+                    {
+                        return Fail(rcHandle, "FP3_GetCurrentHandle (recovery sonrasi): " + ErrorText(rcHandle),
+                            new Dictionary<string, object> { { "mode", mode }, { "steps", steps } });
+                    }
+
                     if (trx == 0 || !TicketYenile(trx, ref ticket))
                     {
                         break;
@@ -629,7 +638,7 @@ namespace RenroTra
                 int batchRecv = 0;
                 rcDep = Json_GMPSmartDLL.FP3_GetDepartments_Ex(
                     _hInt, depLo, ref depTotal, ref batchRecv, ref deps, 12 - depLo);
-                if (rcDep != 0)
+                if (rcDep != 0 || batchRecv == 0)
                 {
                     break;
                 }

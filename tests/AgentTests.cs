@@ -91,6 +91,10 @@ namespace RenroTra.Tests
             Assert.True((bool)_agent.Get("/health")["ok"]);
             string log = File.ReadAllText(Path.Combine(_agent.DataDir, "agent-http.log"));
             Assert.Contains("listen 127.0.0.1:" + _agent.Config.ListenPort, log);
+
+            string broken = Path.Combine(_agent.DataDir, "broken-config.json");
+            File.WriteAllText(broken, "{\"listen_port\": 18003 \"x\"");
+            Assert.Equal(17999, AgentConfig.Load(broken).ListenPort);
         }
 
         [Fact]
@@ -340,6 +344,9 @@ namespace RenroTra.Tests
         public void Job22_ReportX()
         {
             Assert.Equal("rapor ok", _agent.Post("/gmp3/report-x")["message"]);
+            Dictionary<string, object> fromPage = _agent.Call("POST", "/gmp3/report-x", new { }, "http://evil.example");
+            Assert.Equal(403, fromPage["_status"]);
+            Assert.False((bool)fromPage["ok"]);
         }
 
         [Fact]
@@ -392,6 +399,17 @@ namespace RenroTra.Tests
             Dictionary<string, object> done = _agent.Post("/gmp3/handle-recovery", new { mode = "execute", adim = "void_all_close" });
             Assert.True((bool)done["ok"], (string)done["message"]);
             Assert.False((bool)done["has_open"]);
+        }
+
+        [Fact]
+        public void Rule_HandleRecovery_UnpaidTicketIsNotClosedWithoutMf()
+        {
+            StartTicketWithItem(500, 1);
+            Dictionary<string, object> print = _agent.Post("/gmp3/handle-recovery", new { mode = "execute", adim = "print_mf_close" });
+            Assert.False((bool)print["ok"]);
+            Assert.Contains("FP3_Close", (string)print["message"]);
+            Assert.True((bool)print["has_open"]);
+            Assert.True((bool)_agent.Post("/gmp3/handle-recovery", new { mode = "execute", adim = "void_all_close" })["ok"]);
         }
 
         [Fact]
@@ -457,6 +475,23 @@ namespace RenroTra.Tests
             Assert.Equal("odeme basarili", rest["message"]);
             Assert.Equal(5000L, Num(rest, "total_payment"));
             Assert.False(_agent.HasOpenTicket());
+
+            Dictionary<string, object> none = _agent.Post("/gmp3/pay",
+                new { total_kurus = 3000, resume_open_ticket = 1, payments = new[] { Payment(3000, 1) } });
+            Assert.Contains("cihazda acik fis yok", (string)none["message"]);
+            Assert.False(_agent.HasOpenTicket());
+
+            // Parts that fall short of what the register has left: the last part takes up the rest.
+            PartialPay(5000, 2000);
+            Dictionary<string, object> parts = _agent.Post("/gmp3/pay", new
+            {
+                total_kurus = 4000,
+                payments_only = 1,
+                resume_open_ticket = 1,
+                payments = new[] { Payment(2000, 1), Payment(1000, 4), Payment(1000, 4) }
+            });
+            Assert.Equal("odeme basarili", parts["message"]);
+            Assert.Equal(5000L, Num(parts, "total_payment"));
         }
 
         [Fact]

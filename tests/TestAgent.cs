@@ -53,10 +53,12 @@ namespace RenroTra.Tests
             return port;
         }
 
-        /// <summary>Sends a request; the JSON answer, with the HTTP status under "_status".</summary>
-        internal Dictionary<string, object> Call(string method, string path, object body = null)
+        /// <summary>Sends a request (from a browser page when origin is given); the JSON answer, with the HTTP status under "_status".</summary>
+        internal Dictionary<string, object> Call(string method, string path, object body = null, string origin = null)
         {
             HttpRequestMessage req = new HttpRequestMessage(new HttpMethod(method), "http://127.0.0.1:" + Config.ListenPort + path);
+            if (origin != null)
+                req.Headers.Add("Origin", origin);
             if (body != null)
                 req.Content = new StringContent(JsonUtil.Serialize(body), Encoding.UTF8, "application/json");
             using (HttpResponseMessage resp = _http.SendAsync(req).Result)
