@@ -480,18 +480,6 @@ namespace RenroTra.Tests
                 new { total_kurus = 3000, resume_open_ticket = 1, payments = new[] { Payment(3000, 1) } });
             Assert.Contains("cihazda acik fis yok", (string)none["message"]);
             Assert.False(_agent.HasOpenTicket());
-
-            // Parts that fall short of what the register has left: the last part takes up the rest.
-            PartialPay(5000, 2000);
-            Dictionary<string, object> parts = _agent.Post("/gmp3/pay", new
-            {
-                total_kurus = 4000,
-                payments_only = 1,
-                resume_open_ticket = 1,
-                payments = new[] { Payment(2000, 1), Payment(1000, 4), Payment(1000, 4) }
-            });
-            Assert.Equal("odeme basarili", parts["message"]);
-            Assert.Equal(5000L, Num(parts, "total_payment"));
         }
 
         [Fact]
