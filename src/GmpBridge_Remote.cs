@@ -616,8 +616,9 @@ namespace RenroTra
             {
                 GmpSampleSim.ST_PAYMENT_REQUEST son = payParts[payParts.Count - 1];
                 long son2 = son.payAmount;
-                if (cihazKalan > payPartsToplamKurus - son2)
-                    son.payAmount = (uint)(cihazKalan - (payPartsToplamKurus - son2));
+                long digerleri = payPartsToplamKurus - son2;
+                if (cihazKalan > digerleri)
+                    son.payAmount = (uint)(cihazKalan - digerleri);
                 payParts[payParts.Count - 1] = son;
                 payPartsToplamKurus = 0;
                 for (int i = 0; i < payParts.Count; i++)
