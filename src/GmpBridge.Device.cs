@@ -448,8 +448,8 @@ namespace RenroTra
             {
                 return Fail(rc, ErrorText(rc));
             }
-            _lastEchoPaired = (echo.status & 1u) != 0u;
-            _lastEchoKeyExpired = (echo.status & 2u) != 0u;
+            _lastEchoPaired = (echo.status & STATE_BIT_PAIRED) != 0u;
+            _lastEchoKeyExpired = (echo.status & STATE_BIT_KEY_EXPIRED) != 0u;
             string kvc = "";
             if (echo.kvc != null)
             {

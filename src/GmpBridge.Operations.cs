@@ -579,7 +579,7 @@ namespace RenroTra
                 {
                     typeOfPayment = (ulong)(isVoid ? 0x200000L : 0x400000L),
                     payAmount = amountKurus,
-                    payAmountCurrencyCode = 949,
+                    payAmountCurrencyCode = (ushort)ECurrency.CURRENCY_TL,
                     bankBkmId = (ushort)bkmId,
                     batchNo = (uint)batchNo,
                     stanNo = stanNo,

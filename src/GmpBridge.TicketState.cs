@@ -39,10 +39,10 @@ namespace RenroTra
             uint raw = ticket == null ? 0u : ticket.TransactionFlags;
             Dictionary<string, object> d = new Dictionary<string, object>();
             d["raw"] = raw;
-            d["header_printed"] = (raw & 0x00020000) != 0;
-            d["totals_and_payments_printed"] = (raw & 0x00040000) != 0;
-            d["footer_before_mf_printed"] = (raw & 0x00080000) != 0;
-            d["footer_mf_printed"] = (raw & 0x00100000) != 0;
+            d["header_printed"] = (raw & (uint)ETransactionFlags.FLG_XTRANS_TICKET_HEADER_PRINTED) != 0;
+            d["totals_and_payments_printed"] = (raw & (uint)ETransactionFlags.FLG_XTRANS_TICKET_TOTALS_AND_PAYMENTS_PRINTED) != 0;
+            d["footer_before_mf_printed"] = (raw & (uint)ETransactionFlags.FLG_XTRANS_TICKET_FOOTER_BEFORE_MF_PRINTED) != 0;
+            d["footer_mf_printed"] = (raw & (uint)ETransactionFlags.FLG_XTRANS_TICKET_FOOTER_MF_PRINTED) != 0;
             return d;
         }
 
@@ -305,7 +305,7 @@ namespace RenroTra
 
         static bool TicketIptalFisi(ST_TICKET ticket)
         {
-            return ticket.ticketType == 14;
+            return ticket.ticketType == TICKET_TYPE_VOID_SALE;
         }
 
         static TTicketType TicketTypeFromBody(Dictionary<string, object> body)
@@ -315,15 +315,15 @@ namespace RenroTra
             if (tt <= 0)
             {
                 if (string.Equals(tipStr, "bilgi_fisi", StringComparison.OrdinalIgnoreCase))
-                    tt = 19;
+                    tt = (int)TTicketType.TInfo;
                 else if (string.Equals(tipStr, "diplomatik", StringComparison.OrdinalIgnoreCase))
-                    tt = 20;
+                    tt = (int)TTicketType.TTaxFree;
                 else
-                    tt = 1;
+                    tt = (int)TTicketType.TProcessSale;
             }
-            if (tt == 19)
+            if (tt == (int)TTicketType.TInfo)
                 return TTicketType.TInfo;
-            if (tt == 20)
+            if (tt == (int)TTicketType.TTaxFree)
                 return TTicketType.TTaxFree;
             return TTicketType.TProcessSale;
         }

@@ -723,7 +723,7 @@ namespace RenroTra
             return new Dictionary<string, object>
             {
                 { "ok", true },
-                { "version", "1.1.79" },
+                { "version", Program.Version },
                 { "gdp_bundle_version", GDP_BUNDLE_VERSION },
                 { "dll_runtime", DllVersionDurum() },
                 { "ready", _ready },
