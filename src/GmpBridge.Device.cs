@@ -481,13 +481,13 @@ namespace RenroTra
 
         public BridgeResult Pairing()
         {
-            if (_payInProgress || _activeTrxGet() != 0ul)
+            if (_payInProgress || ActiveTrx() != 0ul)
             {
                 return Fail(0u, "Odeme veya acik fis suruyor; eslesme odeme bitene kadar yapilamaz.");
             }
             lock (_lock)
             {
-                if (_payInProgress || _activeTrxGet() != 0ul)
+                if (_payInProgress || ActiveTrx() != 0ul)
                 {
                     return Fail(0u, "Odeme veya acik fis suruyor; eslesme odeme bitene kadar yapilamaz.");
                 }

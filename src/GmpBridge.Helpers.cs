@@ -77,7 +77,7 @@ namespace RenroTra
             if (rc != 0 || !kapat) return rc;
             ST_CLOSE close = new ST_CLOSE();
             rc = Json_GMPSmartDLL.FP3_Close(_hInt, trx, ref close, 10000);
-            if (rc == 0) _activeTrxSet(0);
+            if (rc == 0) SetActiveTrx(0);
             return rc;
         }
 
@@ -95,7 +95,7 @@ namespace RenroTra
         private BridgeResult FailAndVoid(ulong trx, uint rc, string step, ST_TICKET ticket)
         {
             uint voidRc = TryVoid(trx);
-            _activeTrxSet(0);
+            SetActiveTrx(0);
             Dictionary<string, object> data = new Dictionary<string, object>
             {
                 { "voided", voidRc == 0 || voidRc == 2341 },

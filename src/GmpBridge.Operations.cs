@@ -61,7 +61,7 @@ namespace RenroTra
                 int itemCountAfter = ticket.totalNumberOfItems;
                 int itemIndex = itemCountAfter > 0 ? itemCountAfter : itemCountBefore + 1;
 
-                _activeTrxSet(mid);
+                SetActiveTrx(mid);
                 return Ok(0, "kalem eklendi", new Dictionary<string, object>
                 {
                     { "item_index", itemIndex },

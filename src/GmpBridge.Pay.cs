@@ -299,11 +299,11 @@ namespace RenroTra {
                                     ticket = existingTicket;
                                     _payCancelRequested = false;
                                     _payClosedOk = false;
-                                    _activeTrxSet(existingHandle);
+                                    SetActiveTrx(existingHandle);
                                     GmpSampleSim.ST_CLOSE existingClose = new GmpSampleSim.ST_CLOSE();
                                     BridgeResult readyClose =
                                         PrintMfVeKapat(existingHandle, ref ticket, ref existingClose);
-                                    _activeTrxSet(0);
+                                    SetActiveTrx(0);
                                     if (!readyClose.Ok) {
                                         return readyClose;
                                     }
@@ -484,7 +484,7 @@ namespace RenroTra {
 
                     _payCancelRequested = false;
                     _payClosedOk = false;
-                    _activeTrxSet(existingHandle);
+                    SetActiveTrx(existingHandle);
                     try {
                         if (IsPayCancelRequested()) {
                             return FailAndVoid(existingHandle, 0, "Kullanici iptal (pay-cancel)");
@@ -841,7 +841,7 @@ namespace RenroTra {
                         }
 
                         _payClosedOk = true;
-                        _activeTrxSet(0);
+                        SetActiveTrx(0);
 
                         string outBank = "";
                         string outAuth = "";
@@ -968,8 +968,8 @@ namespace RenroTra {
                         TryVoid(existingHandle);
                         return Fail(0, "pay exception: " + ex.Message);
                     } finally {
-                        if (_activeTrxGet() == existingHandle) {
-                            _activeTrxSet(0);
+                        if (ActiveTrx() == existingHandle) {
+                            SetActiveTrx(0);
                         }
                     }
                 } finally {

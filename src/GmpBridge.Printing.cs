@@ -249,7 +249,7 @@ namespace RenroTra
                 StCloseTickettenDoldur(ref stClose, ticket);
                 if (!_tekOdemeHizli)
                     System.Threading.Thread.Sleep(600);
-                _activeTrxSet(0);
+                SetActiveTrx(0);
                 byte[] hdlCheck = new byte[24];
                 ulong probeH = 0;
                 if (GmpSampleSim.GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref probeH, hdlCheck, hdlCheck.Length, PROBE_TIMEOUT_MS) == 0 && probeH != 0ul)
@@ -305,7 +305,7 @@ namespace RenroTra
                         StCloseTickettenDoldur(ref stClose, ticket);
                         if (!_tekOdemeHizli)
                             System.Threading.Thread.Sleep(600);
-                        _activeTrxSet(0);
+                        SetActiveTrx(0);
                         byte[] hdlChk2 = new byte[24];
                         ulong probeH2 = 0;
                         if (GmpSampleSim.GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref probeH2, hdlChk2, hdlChk2.Length, PROBE_TIMEOUT_MS) == 0 && probeH2 != 0ul)

@@ -12,8 +12,8 @@ namespace RenroTra
             return _payCancelRequested;
         }
 
-        private ulong _activeTrxGet() { return (ulong)System.Threading.Interlocked.Read(ref _activeTrxBits); }
-        private void _activeTrxSet(ulong trx) { System.Threading.Interlocked.Exchange(ref _activeTrxBits, (long)trx); }
+        private ulong ActiveTrx() { return (ulong)System.Threading.Interlocked.Read(ref _activeTrxBits); }
+        private void SetActiveTrx(ulong trx) { System.Threading.Interlocked.Exchange(ref _activeTrxBits, (long)trx); }
 
         /// <summary>PAY sirasinda bloklamaz; cagiri aninda hemen doner. Void isini arka plana alir.
         /// _payClosedOk true ise void cagrilmaz — fis zaten basilmis (Close sonrasi), iptal edilemez.</summary>
@@ -26,7 +26,7 @@ namespace RenroTra
             }
 
             _payCancelRequested = true;
-            var trxSnap = _activeTrxGet();
+            var trxSnap = ActiveTrx();
             var hIntSnap = _hInt;
             var payBusy = _payInProgress;
             System.Threading.ThreadPool.QueueUserWorkItem(_ => PayCancelVoidDene(trxSnap, hIntSnap, payBusy));
@@ -52,7 +52,7 @@ namespace RenroTra
                 return;
             }
 
-            var e = trxSnap != 0 ? trxSnap : _activeTrxGet();
+            var e = trxSnap != 0 ? trxSnap : ActiveTrx();
             var p = hIntSnap != 0 ? hIntSnap : _hInt;
             if (e != 0 && p != 0)
             {
@@ -108,7 +108,7 @@ namespace RenroTra
                 locked = System.Threading.Monitor.TryEnter(_lock, 4000);
                 if (!locked)
                 {
-                    var tr = _activeTrxGet();
+                    var tr = ActiveTrx();
                     return Ok(0, "handle durum (busy)", new Dictionary<string, object>
                     {
                         { "busy", true },
@@ -127,7 +127,7 @@ namespace RenroTra
 
                 if (_payInProgress)
                 {
-                    var tr = _activeTrxGet();
+                    var tr = ActiveTrx();
                     return Ok(0, "handle durum (odeme suruyor)", new Dictionary<string, object>
                     {
                         { "busy", true },
@@ -171,7 +171,7 @@ namespace RenroTra
 
                 if (IsPairingRequired(ret))
                 {
-                    var aktifCek = _activeTrxGet();
+                    var aktifCek = ActiveTrx();
                     if (aktifCek != 0)
                     {
                         return Ok(0, "eslesme gerekli (aktif fis)", new Dictionary<string, object>
@@ -288,7 +288,7 @@ namespace RenroTra
                     { "has_open", hasOpen },
                     { "trx", trx.ToString() },
                     { "pay_in_progress", _payInProgress },
-                    { "active_trx", _activeTrxGet().ToString() },
+                    { "active_trx", ActiveTrx().ToString() },
                     { "cancel_requested", _payCancelRequested },
                     { "total_kurus", total },
                     { "total_payment", odenenKurus },

@@ -343,7 +343,7 @@ namespace RenroTra
                 _payInProgress = true;
                 _payCancelRequested = false;
                 _payClosedOk = false;
-                _activeTrxSet(hVoidSale);
+                SetActiveTrx(hVoidSale);
 
                 ST_TICKET st = new ST_TICKET();
                 try
@@ -444,9 +444,9 @@ namespace RenroTra
                 {
                     _payInProgress = false;
                     if (!_payClosedOk)
-                        _activeTrxSet(hVoidSale);
+                        SetActiveTrx(hVoidSale);
                     else
-                        _activeTrxSet(0);
+                        SetActiveTrx(0);
                 }
             }
         }
@@ -629,7 +629,7 @@ namespace RenroTra
                 TicketYenile(hTrx, ref st);
                 _payCancelRequested = false;
                 _payClosedOk = false;
-                _activeTrxSet(hTrx);
+                SetActiveTrx(hTrx);
 
                 return Ok(0, "fis oturumu baslatildi", new Dictionary<string, object>
                 {

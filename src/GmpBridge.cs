@@ -296,7 +296,7 @@ namespace RenroTra
                 return Fail(0, "odeme suruyor - baglanti degistirilmedi (pay_busy)");
             }
 
-            if (_activeTrxGet() != 0 && !_payApplyingConnection)
+            if (ActiveTrx() != 0 && !_payApplyingConnection)
             {
                 return Fail(0, "acik fis suruyor - baglanti degistirilmedi (has_open)");
             }
@@ -718,7 +718,7 @@ namespace RenroTra
         {
             string dir = GmpBridge.WritableDataDir();
             string inst = TryInstallLogsDir();
-            ulong trx = _activeTrxGet();
+            ulong trx = ActiveTrx();
             bool payBusy = _payInProgress;
             return new Dictionary<string, object>
             {
