@@ -22,27 +22,27 @@ namespace RenroTra
                     return Fail(0, e);
 
                 byte[] idBuf = new byte[24];
-                ulong mid = 0;
-                GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref mid, idBuf, idBuf.Length, 10000);
-                if (mid == 0)
+                ulong hTrx = 0;
+                GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref hTrx, idBuf, idBuf.Length, 10000);
+                if (hTrx == 0)
                     return Fail(0, "Acik fis oturumu yok; once ticket-start yapin");
 
                 var ticket = new ST_TICKET();
-                TicketYenile(mid, ref ticket);
+                TicketYenile(hTrx, ref ticket);
                 if (TicketOdemeToplamKurus(ticket) > 0 || TicketMaliYazildi(ticket) || TicketMfBasildi(ticket))
-                    return Fail(0, "Acik fis odeme/mali durumda; kalem eklenemez. handle=" + mid);
+                    return Fail(0, "Acik fis odeme/mali durumda; kalem eklenemez. handle=" + hTrx);
 
-                var p004 = EnsurePairedAndKdvCacheUnlocked();
-                if (!p004.Ok)
-                    return p004;
+                var kdvCache = EnsurePairedAndKdvCacheUnlocked();
+                if (!kdvCache.Ok)
+                    return kdvCache;
                 if (!_kdvCacheOk || _kdvDeptHarita == null || _kdvDeptHarita.Count == 0)
                     return Fail(0, "KDV/departman tablosu yok: " + (_kdvCacheHata ?? "") +
                                    " Cihaz yonetiminde Â«Departman senkronÂ» gerekir.");
 
                 Dictionary<string, object> itemObj = null;
-                var itemsList2 = JsonUtil.GetObjectList(body, "items");
-                if (itemsList2 != null && itemsList2.Count > 0)
-                    itemObj = itemsList2[0];
+                var itemsList = JsonUtil.GetObjectList(body, "items");
+                if (itemsList != null && itemsList.Count > 0)
+                    itemObj = itemsList[0];
                 if (itemObj == null)
                     itemObj = body;
 
@@ -53,21 +53,21 @@ namespace RenroTra
 
                 int itemCountBefore = ticket.totalNumberOfItems;
                 var ls = new List<ST_ITEM> { st };
-                var r = ItemSaleGonder(ref mid, ls, ref ticket);
+                var r = ItemSaleGonder(ref hTrx, ls, ref ticket);
                 if (!r.Ok)
                     return r;
 
-                TicketYenile(mid, ref ticket);
+                TicketYenile(hTrx, ref ticket);
                 int itemCountAfter = ticket.totalNumberOfItems;
                 int itemIndex = itemCountAfter > 0 ? itemCountAfter : itemCountBefore + 1;
 
-                SetActiveTrx(mid);
+                SetActiveTrx(hTrx);
                 return Ok(0, "kalem eklendi", new Dictionary<string, object>
                 {
                     { "item_index", itemIndex },
                     { "item_count", itemCountAfter },
                     { "total_receipt", (long)ticket.TotalReceiptAmount },
-                    { "handle", mid.ToString() },
+                    { "handle", hTrx.ToString() },
                     { "count", (int)st.count },
                     { "count_precision", (int)st.countPrecition }
                 });
@@ -115,13 +115,13 @@ namespace RenroTra
                 }
 
                 byte[] idBuf = new byte[24];
-                ulong mid = 0;
-                var rc = GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref mid, idBuf, idBuf.Length, 10000);
-                if (mid == 0)
+                ulong hTrx = 0;
+                var rc = GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref hTrx, idBuf, idBuf.Length, 10000);
+                if (hTrx == 0)
                     return Fail(0, "Acik fis yok; kalem iptal edilemez");
 
                 var ticket = new ST_TICKET();
-                TicketYenile(mid, ref ticket);
+                TicketYenile(hTrx, ref ticket);
                 if (TicketOdemeToplamKurus(ticket) > 0)
                     return Fail(0, "Odeme baslamis; kalem iptal edilemez");
 
@@ -131,7 +131,7 @@ namespace RenroTra
                         new Dictionary<string, object> { { "already_voided", true }, { "item_count", deviceCount } });
 
                 ulong count64 = (ulong)itemCount;
-                rc = Json_GMPSmartDLL.FP3_VoidItem(_hInt, mid, (ushort)itemIndex, count64, precision, ref ticket, 10000);
+                rc = Json_GMPSmartDLL.FP3_VoidItem(_hInt, hTrx, (ushort)itemIndex, count64, precision, ref ticket, 10000);
 
                 if (rc == 2080 || rc == 2341)
                     return Fail(rc, "FP3_VoidItem: kalem zaten iptal edilmis veya gecersiz (VO02)",
@@ -143,11 +143,11 @@ namespace RenroTra
                 if (rc != 0)
                 {
                     if (IsPaperOutError(rc))
-                        return FailPaperRecovery(mid, rc, "FP3_VoidItem(#" + itemIndex + ")", "void_item", ticket);
+                        return FailPaperRecovery(hTrx, rc, "FP3_VoidItem(#" + itemIndex + ")", "void_item", ticket);
                     return Fail(rc, "FP3_VoidItem(#" + itemIndex + "): " + ErrorText(rc));
                 }
 
-                TicketYenile(mid, ref ticket);
+                TicketYenile(hTrx, ref ticket);
                 long newTotal = ticket.TotalReceiptAmount;
                 var newItemCount = ticket.totalNumberOfItems;
                 return Ok(rc, "kalem iptal edildi", new Dictionary<string, object>
@@ -156,7 +156,7 @@ namespace RenroTra
                     { "item_index", itemIndex },
                     { "item_count", newItemCount },
                     { "total_receipt", newTotal },
-                    { "handle", mid.ToString() }
+                    { "handle", hTrx.ToString() }
                 });
             }
         }
@@ -187,8 +187,7 @@ namespace RenroTra
 
         private BridgeResult FunctionReportUnlocked(int flags, string supervisorPass)
         {
-            ST_FUNCTION_PARAMETERS p;
-            p = new ST_FUNCTION_PARAMETERS();
+            ST_FUNCTION_PARAMETERS p = new ST_FUNCTION_PARAMETERS();
             p.Password.supervisor = supervisorPass ?? "";
             p.Password.cashier = "";
 
@@ -340,7 +339,7 @@ namespace RenroTra
         private static string TaxOzet(ST_TAX_RATE[] taxes, int recv)
         {
             if (taxes == null) return "null";
-            int n = recv > 0 ? Math.Min((int)recv, taxes.Length) : taxes.Length;
+            int n = recv > 0 ? Math.Min(recv, taxes.Length) : taxes.Length;
             var sb = new System.Text.StringBuilder();
             for (int i = 0; i < n; i++)
             {

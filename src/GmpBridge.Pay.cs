@@ -109,11 +109,11 @@ namespace RenroTra {
                                 return Fail(0, "payments[" + pi + "]: tutar gecersiz");
                             }
 
-                            long pPoType = JsonUtil.GetInt(pd, "payment_type", 0);
+                            long payTypeRaw = JsonUtil.GetInt(pd, "payment_type", 0);
                             ulong payType;
                             uint paySub;
-                            if (pPoType > 0) {
-                                payType = (ulong) pPoType;
+                            if (payTypeRaw > 0) {
+                                payType = (ulong) payTypeRaw;
                                 paySub = (uint) JsonUtil.GetInt(pd, "payment_subtype", 0);
                             } else {
                                 payType = 4;
@@ -226,13 +226,13 @@ namespace RenroTra {
                     ulong existingHandle = 0;
                     GmpSampleSim.ST_TICKET ticket = new GmpSampleSim.ST_TICKET();
                     bool hasOpenTicket = false;
-                    byte[] st = new byte[24];
+                    byte[] uniqueId = new byte[24];
                     ulong probeHandle = 0;
                     uint ths = GmpSampleSim.GMPSmartDLL.FP3_GetCurrentHandle(
                         _hInt,
                         ref probeHandle,
-                        st,
-                        st.Length,
+                        uniqueId,
+                        uniqueId.Length,
                         PROBE_TIMEOUT_MS);
                     if (probeHandle != 0 && (resumeOpenTicket || paymentsOnly)) {
                         existingHandle = probeHandle;
@@ -493,7 +493,7 @@ namespace RenroTra {
                         GmpSampleSim.TTicketType ticketType = TicketTypeFromBody(body);
                         ulong optionFlags = 7;
                         if (hasOpenTicket) {
-                            if ((decimal) ticket.TotalReceiptAmount <= 0 &&
+                            if (ticket.TotalReceiptAmount <= 0 &&
                                 TicketOdemeToplamKurus(ticket) <= 0) {
                                 TicketYenile(existingHandle, ref ticket);
                             }
@@ -545,10 +545,10 @@ namespace RenroTra {
 
                         if (items != null && items.Count > 0 && !paymentsOnly) {
                             if (!hasOpenTicket) {
-                                bool ceAltBatchDene =
+                                bool batchDene =
                                     CihazModelKoduCoz().IndexOf("a910", System.StringComparison.Ordinal) < 0 ||
                                     ItemSaleBatchUygunMu();
-                                if (ceAltBatchDene) {
+                                if (batchDene) {
                                     uint batchRet = TicketHeaderOptionItemSaleBatch(
                                         ref existingHandle,
                                         ticketType,
@@ -604,22 +604,22 @@ namespace RenroTra {
                                     }
 
                                     if (ticketType == GmpSampleSim.TTicketType.TTaxFree) {
-                                        BridgeResult diplomatik2 =
+                                        BridgeResult diplomatik =
                                             DiplomatikBilgiGonder(existingHandle, body, ref ticket);
-                                        if (!diplomatik2.Ok) {
-                                            return diplomatik2;
+                                        if (!diplomatik.Ok) {
+                                            return diplomatik;
                                         }
                                     }
 
-                                    BridgeResult sale4 = ItemSaleGonder(ref existingHandle, items, ref ticket);
-                                    if (!sale4.Ok) {
-                                        return sale4;
+                                    BridgeResult itemSale = ItemSaleGonder(ref existingHandle, items, ref ticket);
+                                    if (!itemSale.Ok) {
+                                        return itemSale;
                                     }
                                 }
                             } else {
-                                BridgeResult sale5 = ItemSaleGonder(ref existingHandle, items, ref ticket);
-                                if (!sale5.Ok) {
-                                    return sale5;
+                                BridgeResult itemSale = ItemSaleGonder(ref existingHandle, items, ref ticket);
+                                if (!itemSale.Ok) {
+                                    return itemSale;
                                 }
                             }
                         }
@@ -636,21 +636,21 @@ namespace RenroTra {
                         if (iskontoUygula) {
                             long ticketBrutTut = ticket.TotalReceiptAmount;
                             bool iskontoSkipStart = false;
-                            if ((long) ticket.TotalReceiptAmount > 0) {
-                                object isRaw = null;
-                                if (body == null || !body.TryGetValue("iskonto", out isRaw) || isRaw == null) {
+                            if (ticket.TotalReceiptAmount > 0) {
+                                object iskontoRaw = null;
+                                if (body == null || !body.TryGetValue("iskonto", out iskontoRaw) || iskontoRaw == null) {
                                     iskontoSkipStart = true;
                                 } else {
-                                    System.Collections.Generic.Dictionary<string, object> isDopa =
-                                        isRaw as System.Collections.Generic.Dictionary<string, object>;
-                                    if (isDopa == null) {
+                                    System.Collections.Generic.Dictionary<string, object> iskontoMap =
+                                        iskontoRaw as System.Collections.Generic.Dictionary<string, object>;
+                                    if (iskontoMap == null) {
                                         iskontoSkipStart = true;
                                     } else {
-                                        string isModStart = JsonUtil
-                                            .GetString(isDopa, "mode", "none").Trim().ToLowerInvariant();
-                                        double isValStart = JsonUtil.GetDouble(isDopa, "value", 0);
-                                        iskontoSkipStart = isModStart == "none" ||
-                                                           isValStart <= 0;
+                                        string iskontoMode = JsonUtil
+                                            .GetString(iskontoMap, "mode", "none").Trim().ToLowerInvariant();
+                                        double iskontoValue = JsonUtil.GetDouble(iskontoMap, "value", 0);
+                                        iskontoSkipStart = iskontoMode == "none" ||
+                                                           iskontoValue <= 0;
                                     }
                                 }
                             }
@@ -961,7 +961,7 @@ namespace RenroTra {
                                 {
                                     "payments_out", outPayments
                                 },
-                                { "payment_count", (object) payReqs.Count }
+                                { "payment_count", payReqs.Count }
                             }
                         );
                     } catch (System.Exception ex) {
@@ -982,32 +982,32 @@ namespace RenroTra {
         }
 
         /// <summary>Kalem sozlugunden ST_ITEM: izinli KDV, oranin departmani, adet/birim fiyat, fis adi ("URUN").</summary>
-        private bool KalemDictStItemYap(System.Collections.Generic.Dictionary<string, object> li0,
+        private bool KalemDictStItemYap(System.Collections.Generic.Dictionary<string, object> kalemDict,
             System.Collections.Generic.Dictionary<int, byte> kdvToDept, int siraNo,
             out GmpSampleSim.ST_ITEM st, out string error) {
             st = null;
             error = "";
-            int kOr = JsonUtil.GetInt(li0, "kdv_oran", -1);
-            if (_allowedKdvOranlar != null && _allowedKdvOranlar.Count > 0 && kOr >= 0 &&
-                !_allowedKdvOranlar.Contains(kOr)) {
+            int kdvOran = JsonUtil.GetInt(kalemDict, "kdv_oran", -1);
+            if (_allowedKdvOranlar != null && _allowedKdvOranlar.Count > 0 && kdvOran >= 0 &&
+                !_allowedKdvOranlar.Contains(kdvOran)) {
                 error =
-                    "KDV %" + kOr + " cihaz AllowedKDV listesinde yok (izinli: " +
+                    "KDV %" + kdvOran + " cihaz AllowedKDV listesinde yok (izinli: " +
                     string.Join(",", _allowedKdvOranlar) +
                     "). Bu KDV orani NACE / cihaz izinli KDV listesinde yok. AllowedKDV + mali musavir / vergi dairesi NACE guncellemesi gerekir.";
                 return false;
             }
 
             byte dept;
-            if (kOr < 0 || kdvToDept == null || !kdvToDept.TryGetValue(kOr, out dept)) {
+            if (kdvOran < 0 || kdvToDept == null || !kdvToDept.TryGetValue(kdvOran, out dept)) {
                 error =
-                    "KDV %" + kOr +
+                    "KDV %" + kdvOran +
                     " icin departman yok (Departman senkron / Dinamik KDV tablosu).";
                 return false;
             }
 
-            long lt = JsonUtil.GetInt(li0, "line_total_kurus", 0);
-            long up = JsonUtil.GetInt(li0, "unit_price_kurus", 0);
-            double dCount = JsonUtil.GetDouble(li0, "count", 0);
+            long lt = JsonUtil.GetInt(kalemDict, "line_total_kurus", 0);
+            long up = JsonUtil.GetInt(kalemDict, "unit_price_kurus", 0);
+            double dCount = JsonUtil.GetDouble(kalemDict, "count", 0);
             uint lineAmount;
             uint cntInt;
             byte cntPrec;
@@ -1017,7 +1017,7 @@ namespace RenroTra {
                 return false;
             }
 
-            string itemLabel = FisAdiTemizle(JsonUtil.GetString(li0, "name", "URUN"), 20);
+            string itemLabel = FisAdiTemizle(JsonUtil.GetString(kalemDict, "name", "URUN"), 20);
             if (itemLabel.Length == 0) {
                 itemLabel = "URUN";
             }

@@ -176,7 +176,7 @@ namespace RenroTra
                     TicketYenile(trx, ref ticket);
                     if (!TicketMfBasildi(ticket))
                     {
-                        if ((TicketMaliYazildi(ticket) || malDevam || IsBelirsizDllHatasi(rcMf)))
+                        if (TicketMaliYazildi(ticket) || malDevam || IsBelirsizDllHatasi(rcMf))
                         {
                             System.Threading.Thread.Sleep(2000);
                             rcMf = GmpSampleSim.GMPSmartDLL.FP3_PrintMF(_hInt, trx, to);
@@ -271,9 +271,9 @@ namespace RenroTra
 
             TicketYenile(trx, ref ticket);
             StCloseTickettenDoldur(ref stClose, ticket);
-            bool nakitDos2 = rc == 2341u
+            bool zatenKapali = rc == 2341u
                 || rc == 2080u;
-            if (nakitDos2 || TicketMfBasildi(ticket))
+            if (zatenKapali || TicketMfBasildi(ticket))
             {
                 if (IsBelirsizDllHatasi(rc) && !TicketMfBasildi(ticket))
                 {
@@ -292,7 +292,7 @@ namespace RenroTra
                     { "fis_no", stClose.FisNo }
                 });
             }
-            if ((IsBelirsizDllHatasi(rc) || rc == 61468u || forceRetry))
+            if (IsBelirsizDllHatasi(rc) || rc == 61468u || forceRetry)
             {
                 System.Threading.Thread.Sleep(1500);
                 GmpSampleSim.ST_CLOSE st2 = new GmpSampleSim.ST_CLOSE();
@@ -593,20 +593,20 @@ namespace RenroTra
             if (payParts.Count == 1)
             {
                 GmpSampleSim.ST_PAYMENT_REQUEST onceki = payParts[0];
-                long onceki2 = onceki.payAmount;
-                if (onceki2 <= 0)
+                long oncekiTutar = onceki.payAmount;
+                if (oncekiTutar <= 0)
                 {
                     onceki.payAmount = (uint)cihazKalan;
                     payPartsToplamKurus = cihazKalan;
                 }
-                else if (onceki2 > cihazKalan + 1)
+                else if (oncekiTutar > cihazKalan + 1)
                 {
                     onceki.payAmount = (uint)cihazKalan;
                     payPartsToplamKurus = cihazKalan;
                 }
                 else
                 {
-                    payPartsToplamKurus = onceki2;
+                    payPartsToplamKurus = oncekiTutar;
                 }
                 payParts[0] = onceki;
                 amountKurus = (uint)payPartsToplamKurus;
@@ -615,8 +615,8 @@ namespace RenroTra
             if (Math.Abs(payPartsToplamKurus - cihazKalan) > 1 && payParts.Count > 0)
             {
                 GmpSampleSim.ST_PAYMENT_REQUEST son = payParts[payParts.Count - 1];
-                long son2 = son.payAmount;
-                long digerleri = payPartsToplamKurus - son2;
+                long sonTutar = son.payAmount;
+                long digerleri = payPartsToplamKurus - sonTutar;
                 if (cihazKalan > digerleri)
                     son.payAmount = (uint)(cihazKalan - digerleri);
                 payParts[payParts.Count - 1] = son;

@@ -52,19 +52,19 @@ namespace RenroTra
                 return;
             }
 
-            var e = trxSnap != 0 ? trxSnap : ActiveTrx();
-            var p = hIntSnap != 0 ? hIntSnap : _hInt;
-            if (e != 0 && p != 0)
+            var trx = trxSnap != 0 ? trxSnap : ActiveTrx();
+            var hInt = hIntSnap != 0 ? hIntSnap : _hInt;
+            if (trx != 0 && hInt != 0)
             {
                 lock (_lock)
                 {
                     var tkt = new ST_TICKET();
-                    if (Json_GMPSmartDLL.FP3_GetTicket(p, e, ref tkt, 10000) == 0 && TicketMaliYazildi(tkt))
+                    if (Json_GMPSmartDLL.FP3_GetTicket(hInt, trx, ref tkt, 10000) == 0 && TicketMaliYazildi(tkt))
                     {
                         return;
                     }
 
-                    TryVoid(e);
+                    TryVoid(trx);
                 }
                 return;
             }
@@ -74,18 +74,18 @@ namespace RenroTra
                 return;
             }
 
-            var lk = false;
+            var locked = false;
             try
             {
-                lk = System.Threading.Monitor.TryEnter(_lock, 2000);
-                if (!lk || !_ready || _hInt == 0)
+                locked = System.Threading.Monitor.TryEnter(_lock, 2000);
+                if (!locked || !_ready || _hInt == 0)
                 {
                     return;
                 }
 
-                var b = new byte[24];
+                var uniqueId = new byte[24];
                 ulong openTrx = 0;
-                GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref openTrx, b, b.Length, 10000);
+                GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref openTrx, uniqueId, uniqueId.Length, 10000);
                 if (openTrx != 0)
                 {
                     TryVoid(openTrx);
@@ -93,7 +93,7 @@ namespace RenroTra
             }
             finally
             {
-                if (lk)
+                if (locked)
                 {
                     System.Threading.Monitor.Exit(_lock);
                 }
@@ -171,15 +171,15 @@ namespace RenroTra
 
                 if (IsPairingRequired(ret))
                 {
-                    var aktifCek = ActiveTrx();
-                    if (aktifCek != 0)
+                    var aktifTrx = ActiveTrx();
+                    if (aktifTrx != 0)
                     {
                         return Ok(0, "eslesme gerekli (aktif fis)", new Dictionary<string, object>
                         {
                             { "pairing_required", true },
                             { "busy", false },
                             { "pay_in_progress", false },
-                            { "active_trx", aktifCek.ToString() },
+                            { "active_trx", aktifTrx.ToString() },
                             { "has_open", true },
                             { "odeme_tamam", false },
                             { "payment_count", 0 },
@@ -221,8 +221,8 @@ namespace RenroTra
                 var ticketOk = false;
                 if (hasOpen)
                 {
-                    var tkt = Json_GMPSmartDLL.FP3_GetTicket(_hInt, trx, ref ticket, 10000);
-                    if (tkt == 0)
+                    var rcTicket = Json_GMPSmartDLL.FP3_GetTicket(_hInt, trx, ref ticket, 10000);
+                    if (rcTicket == 0)
                     {
                         ticketOk = true;
                         total = ticket.TotalReceiptAmount;
@@ -244,7 +244,7 @@ namespace RenroTra
                     }
                     else
                     {
-                        ticketHata = ErrorText(tkt);
+                        ticketHata = ErrorText(rcTicket);
                     }
                 }
 
@@ -389,17 +389,17 @@ namespace RenroTra
                 }
 
                 ST_TICKET ticket = new ST_TICKET();
-                var tkt = Json_GMPSmartDLL.FP3_GetTicket(_hInt, trx, ref ticket, 10000);
-                if (tkt != 0)
+                var rcTicket = Json_GMPSmartDLL.FP3_GetTicket(_hInt, trx, ref ticket, 10000);
+                if (rcTicket != 0)
                 {
-                    return Fail(tkt, "FP3_GetTicket: " + ErrorText(tkt));
+                    return Fail(rcTicket, "FP3_GetTicket: " + ErrorText(rcTicket));
                 }
 
                 if (mode == "analyze")
                 {
                     var analiz = TicketRecoveryAnaliz(trx, ticket, expectedItems);
                     analiz["mode"] = mode;
-                    return Ok(tkt, "recovery analiz", analiz);
+                    return Ok(rcTicket, "recovery analiz", analiz);
                 }
 
                 var maxSteps = mode == "auto" ? 4 : 1;

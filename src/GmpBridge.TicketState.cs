@@ -58,27 +58,27 @@ namespace RenroTra
                 return open;
             }
             List<Dictionary<string, object>> cihaz = TicketSaleInfoDizi(ticket);
-            long cl = 0;
+            long beklenenToplam = 0;
             for (int k = 0; k < beklenenKalemler.Count; k++)
-                cl += (long)Math.Round(JsonUtil.GetDouble(beklenenKalemler[k], "line_total_kurus", 0), MidpointRounding.AwayFromZero);
-            long ct = ticket == null ? 0 : (long)ticket.TotalReceiptAmount;
-            bool toplamOk = Math.Abs(cl - ct) <= 1;
+                beklenenToplam += (long)Math.Round(JsonUtil.GetDouble(beklenenKalemler[k], "line_total_kurus", 0), MidpointRounding.AwayFromZero);
+            long cihazToplam = ticket == null ? 0 : (long)ticket.TotalReceiptAmount;
+            bool toplamOk = Math.Abs(beklenenToplam - cihazToplam) <= 1;
             bool adetOk = cihaz.Count == beklenenKalemler.Count;
             string msg = "";
             if (!adetOk)
                 msg = "Kalem sayisi uyusmuyor: ERP " + beklenenKalemler.Count + " Â· cihaz " + cihaz.Count;
             else if (!toplamOk)
             {
-                msg = "Fis toplami uyusmuyor: ERP " + (cl / 100.0).ToString("0.00")
-                    + " TL Â· cihaz " + (ct / 100.0).ToString("0.00") + " TL";
+                msg = "Fis toplami uyusmuyor: ERP " + (beklenenToplam / 100.0).ToString("0.00")
+                    + " TL Â· cihaz " + (cihazToplam / 100.0).ToString("0.00") + " TL";
             }
             Dictionary<string, object> row = new Dictionary<string, object>();
             row["ok"] = adetOk && toplamOk;
             row["mesaj"] = msg;
             row["beklenen_adet"] = beklenenKalemler.Count;
             row["cihaz_adet"] = cihaz.Count;
-            row["beklenen_toplam_kurus"] = cl;
-            row["cihaz_toplam_kurus"] = ct;
+            row["beklenen_toplam_kurus"] = beklenenToplam;
+            row["cihaz_toplam_kurus"] = cihazToplam;
             return row;
         }
 
@@ -101,9 +101,9 @@ namespace RenroTra
             bool totalsOk = TicketBayrakVar(ticket, ETransactionFlags.FLG_XTRANS_TICKET_TOTALS_AND_PAYMENTS_PRINTED);
             bool headerOk = TicketBayrakVar(ticket, ETransactionFlags.FLG_XTRANS_TICKET_HEADER_PRINTED);
             bool odemeTam = TicketOdemeTam(ticket);
-            long odemeFlags = TicketOdemeToplamKurus(ticket);
+            long odenen = TicketOdemeToplamKurus(ticket);
             long toplamFis = (long)ticket.TotalReceiptAmount;
-            long kalan = toplamFis > odemeFlags ? toplamFis - odemeFlags : 0;
+            long kalan = toplamFis > odenen ? toplamFis - odenen : 0;
             int itemCount = ticket.totalNumberOfItems;
             bool iptalFisi = TicketIptalFisi(ticket);
 
@@ -141,7 +141,7 @@ namespace RenroTra
                 adim = "PrintTotals+PrintBeforeMF+PrintUserMessage+PrintMF+Close";
                 aciklama = "Ã–deme tamamlandi. Mali fisi basip fisi kapatin.";
             }
-            else if (odemeFlags > 0 && kalan > 0 && !iptalFisi)
+            else if (odenen > 0 && kalan > 0 && !iptalFisi)
             {
                 oneri = "complete_payment";
                 adim = "FP3_Payment";
@@ -159,7 +159,7 @@ namespace RenroTra
                 adim = "VoidAll+Close";
                 aciklama = "Fis basligi basildi. Fisi tamamen iptal edebilirsiniz.";
             }
-            else if (itemCount > 0 || odemeFlags > 0)
+            else if (itemCount > 0 || odenen > 0)
             {
                 oneri = "close_only";
                 adim = "FP3_Close";
@@ -421,8 +421,8 @@ namespace RenroTra
         {
             if (ticket == null || ticket.stPayment == null) return -1;
             int n = ticket.stPayment.Length;
-            int w = ticket.totalNumberOfPayments;
-            if (w > 0 && w < n) n = w;
+            int odemeSayisi = ticket.totalNumberOfPayments;
+            if (odemeSayisi > 0 && odemeSayisi < n) n = odemeSayisi;
             for (int i = n - 1; i >= 0; i--)
             {
                 if (TicketOdemeSatiriBasarili(ticket.stPayment[i]))

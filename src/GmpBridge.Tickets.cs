@@ -139,9 +139,9 @@ namespace RenroTra
                 string err;
                 if (!_ready && !TryInitUnlocked(out err)) return Fail(0, err);
 
-                byte[] tutar = new byte[24];
+                byte[] uniqueId = new byte[24];
                 ulong hTrx = 0;
-                uint rc = GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref hTrx, tutar, tutar.Length, 10000);
+                uint rc = GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref hTrx, uniqueId, uniqueId.Length, 10000);
                 if (hTrx == 0)
                     return Ok(0, "acik fis yok", new Dictionary<string, object> { { "voided", false } });
 
@@ -305,9 +305,9 @@ namespace RenroTra
                 }
                 uint voidAmount = (uint)totalKurus;
 
-                byte[] tutar = new byte[24];
+                byte[] uniqueId = new byte[24];
                 ulong hOpen = 0;
-                uint rc = GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref hOpen, tutar, tutar.Length, 10000);
+                uint rc = GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref hOpen, uniqueId, uniqueId.Length, 10000);
                 if (hOpen != 0)
                 {
                     uint voidRc = TryVoid(hOpen);
@@ -467,9 +467,9 @@ namespace RenroTra
                 if (!_ready && !TryInitUnlocked(out err)) return Fail(0, err);
 
                 int paymentIndex = JsonUtil.GetInt(body, "payment_index", -1);
-                byte[] tutar = new byte[24];
+                byte[] uniqueId = new byte[24];
                 ulong hTrx = 0;
-                uint rc = GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref hTrx, tutar, tutar.Length, 10000);
+                uint rc = GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref hTrx, uniqueId, uniqueId.Length, 10000);
                 if (hTrx == 0)
                     return Fail(0, "Acik fis yok; odeme iptal edilemez");
 
@@ -564,9 +564,9 @@ namespace RenroTra
                 string err;
                 if (!_ready && !TryInitUnlocked(out err)) return Fail(0, err);
 
-                byte[] tutar = new byte[24];
+                byte[] uniqueId = new byte[24];
                 ulong hChk = 0;
-                uint rcChk = GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref hChk, tutar, tutar.Length, 10000);
+                uint rcChk = GMPSmartDLL.FP3_GetCurrentHandle(_hInt, ref hChk, uniqueId, uniqueId.Length, 10000);
                 if (hChk != 0)
                 {
                     var stChk = new ST_TICKET();
