@@ -327,7 +327,7 @@ namespace RenroTra
             string warning = "";
             if (!dllOk)
             {
-                warning = "GmpSmartDLL.dll bulunamadi. GDP v16r52 runtime agent klasorune kopyalanmali.";
+                warning = "GmpSmartDLL.dll bulunamadi. GDP " + GDP_BUNDLE_VERSION + " runtime agent klasorune kopyalanmali.";
             }
             return new Dictionary<string, object>
             {

@@ -41,7 +41,7 @@ namespace RenroTra
         private const byte TICKET_TYPE_VOID_SALE = 14;
         private const string GDP_BUNDLE_VERSION = "v16r52";
 
-                public GmpBridge(AgentConfig cfg)
+        public GmpBridge(AgentConfig cfg)
         {
             _cfg = cfg ?? AgentConfig.Defaults();
             _kdvDeptHarita = new Dictionary<int, byte>();
